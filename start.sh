@@ -4,9 +4,10 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build -nologo -v q
-export MONO_IOMAP=all MONO_REGISTRY_PATH="$PWD/run/registry" RELAY_URL="http://127.0.0.1:${RELAY_PORT:-8765}"
+port=${RELAY_PORT:-8765}
+export MONO_IOMAP=all MONO_REGISTRY_PATH="$PWD/run/registry" RELAY_URL="http://127.0.0.1:$port"
 bash stubs/quantsystem.sh run/QuantSystem
-python3 stubs/relay.py "${RELAY_PORT:-8765}" $RELAY_CODES &
+python3 stubs/relay.py "$port" $RELAY_CODES &
 relay=$!
 trap 'kill $relay' EXIT
 mono bin/Debug/net48/NodeSetup.exe "$@"

@@ -5,8 +5,8 @@ import urllib.request
 from conftest import until, xdotool
 
 
-def installed(machine):
-    return machine.identity.exists() and json.loads(machine.identity.read_text(encoding="utf-8"))["installed"]
+def saved(machine):
+    return json.loads(machine.identity.read_text(encoding="utf-8")) if machine.identity.exists() else {}
 
 
 def test_install_binds_and_brings_the_node_online(machine, relay):
@@ -14,8 +14,8 @@ def test_install_binds_and_brings_the_node_online(machine, relay):
     machine.start(relay)
     machine.fill("node-1", "123456", "admin")
     machine.confirm_install()
-    until(lambda: installed(machine))
-    assert json.loads(machine.identity.read_text(encoding="utf-8"))["node_id"] == "node-1"
+    until(lambda: saved(machine).get("installed"))
+    assert saved(machine)["node_id"] == "node-1"
     machine.close()
     assert machine.verify() == {"bound": True, "installComplete": True, "installText": "已经绑定，无需安装"}
 
@@ -36,7 +36,7 @@ def test_resume_finishes_with_the_saved_identity(machine, relay):
     machine.save_identity(node_id="node-1", token=json.load(urllib.request.urlopen(bind))["token"], installed=False)
     machine.start(relay)
     machine.confirm_install()
-    until(lambda: installed(machine))
+    until(lambda: saved(machine).get("installed"))
 
 
 def test_closing_is_refused_while_a_step_runs(machine):
@@ -53,4 +53,4 @@ def test_closing_is_refused_while_a_step_runs(machine):
         xdotool("key", "Return")
         connection.close()
     machine.close()
-    assert installed(machine) is False
+    assert saved(machine)["installed"] is False
