@@ -70,9 +70,9 @@ public class NodeSetup : Form
                     DrawToBitmap(bitmap, ClientRectangle);
                     bitmap.Save(verificationOutput + ".png");
                 }
-                // installComplete is read from the install button being disabled. Any state that
-                // leaves the button off, including a failed run, reports true.
-                File.WriteAllText(verificationOutput + ".json", json.Serialize(new { bound = bound, installComplete = !install.Enabled, installText = install.Text }));
+                // installComplete is read from the detected state, not the install button, which a
+                // failed run also leaves off: only a bound machine with nothing to resume is complete.
+                File.WriteAllText(verificationOutput + ".json", json.Serialize(new { bound = bound, installComplete = bound && !resume, installText = install.Text }));
                 Close();
             }
         };

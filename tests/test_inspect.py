@@ -13,6 +13,12 @@ def test_saved_identity_is_bound_and_resumes_until_installed(machine, installed,
     assert machine.verify() == {"bound": True, "installComplete": complete, "installText": text}
 
 
-def test_without_quanttrading_install_stays_off(machine):
+@pytest.mark.parametrize("quantsystem", [False, True])
+def test_failed_inspect_is_not_reported_complete(machine, quantsystem):
+    # Without QuantTrading the wizard stops before the script; an empty node.json makes it exit 1.
+    if quantsystem:
+        machine.install_quantsystem()
+        machine.identity.parent.mkdir(parents=True)
+        machine.identity.write_text("")
     result = machine.verify()
-    assert (result["bound"], result["installComplete"]) == (False, True)
+    assert (result["bound"], result["installComplete"]) == (False, False)
